@@ -55,7 +55,7 @@ namespace AzureBDL {
                 // string: "\ncomp:list" becomes "?comp=list". Changing uriComp updates both, which
                 // keeps them in step.
                 String urlValueString = "?" + uriComp.Substring(1).Replace("\n", "&").Replace(":", "=");
-                String url_str = string.Format("https://{0}.blob.core.windows.net/{1}", accountName, urlValueString);
+                String url_str = (Environment.GetEnvironmentVariable("AZUREBDL_BLOB_ENDPOINT") ?? string.Format("https://{0}.blob.core.windows.net/", accountName)) + urlValueString;
 
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url_str);
                 httpWebRequest.Method = httpMethod;
