@@ -109,9 +109,7 @@ namespace AzureBDL {
 
                 HMACSHA256 hmac = new HMACSHA256(secretKey);
                 byte[] hashBytes = hmac.ComputeHash(targetByte);
-                string sharedKey = Convert.ToBase64String(hashBytes);
-
-                return sharedKey;
+                return Convert.ToBase64String(hashBytes);
             } catch (Exception) {
                 // If hashing fails, an empty signature is sent, so the request is refused and the
                 // caller gets null.
