@@ -65,14 +65,14 @@ namespace AzureBDL {
                 httpWebRequest.Headers.Add(String.Format("x-ms-version: {0}", ApiVersion));
                 httpWebRequest.Headers.Add(String.Format("Authorization: SharedKey {0}:{1}", accountName, signature));
 
-                using (HttpWebResponse _HttpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse()) {
-                    using (Stream _Stream = _HttpWebResponse.GetResponseStream()) {
-                        if (_Stream == null) {
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse()) {
+                    using (Stream stream = httpWebResponse.GetResponseStream()) {
+                        if (stream == null) {
                             throw new Exception();
                         }
 
                         
-                        StreamReader objSr = new StreamReader(_Stream, System.Text.Encoding.GetEncoding("Shift_JIS"));
+                        StreamReader objSr = new StreamReader(stream, System.Text.Encoding.GetEncoding("Shift_JIS"));
                         return outputContainerList(objSr.ReadToEnd());
                     }
                 }
